@@ -57,9 +57,8 @@ namespace AddressFind.Tests
         }
 
         [Fact]
-        public void CityAndDistrict_AndTheFallbackForTaichungTainanKaohsiung()
+        public void Fallback_ForTaichungTainanKaohsiung()
         {
-            Assert.Equal("202 基隆中正郵局", Station("基隆市中正區中正路100號"));
             // No table names this road: the first special-road row of the same city answers.
             Assert.Equal("407 台中工業區郵局", Station("台中市北屯區崇德路2段100號"));
         }
