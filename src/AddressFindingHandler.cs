@@ -183,8 +183,8 @@ namespace AddressFind
                         // the whole lookup with an exception.
                         Int32 BegDoorNo = Int32.Parse(dr2["BegDoorNo"].ToString());
                         Int32 EndDoorNo = Int32.Parse(dr2["EndDoorNo"].ToString());
-                        Boolean IsOdd = (dr2["IsOdd"].ToString() == "True") ? true : false;
-                        Boolean IsEven = (dr2["IsEven"].ToString() == "True") ? true : false;
+                        Boolean IsOdd = dr2["IsOdd"].ToString() == "True";
+                        Boolean IsEven = dr2["IsEven"].ToString() == "True";
                         String insertDoorNo = "";
                         String TEST_SiteNo = dr2["SiteNo"].ToString();
                         String TEST_Site = dr2["Site"].ToString();
@@ -340,8 +340,8 @@ namespace AddressFind
                         {
                             Int32 BegDoorNo = Int32.Parse(dr2["BegDoorNo"].ToString());
                             Int32 EndDoorNo = Int32.Parse(dr2["EndDoorNo"].ToString());
-                            Boolean IsOdd = (dr2["IsOdd"].ToString() == "True") ? true : false;
-                            Boolean IsEven = (dr2["IsEven"].ToString() == "True") ? true : false;
+                            Boolean IsOdd = dr2["IsOdd"].ToString() == "True";
+                            Boolean IsEven = dr2["IsEven"].ToString() == "True";
                             String insertDoorNo = "";
                             String TEST_SiteNo = dr2["SiteNo"].ToString();
                             String TEST_Site = dr2["Site"].ToString();
