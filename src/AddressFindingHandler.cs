@@ -51,7 +51,6 @@ namespace AddressFind
         private void LoadXml(string XmlPath)
         {
             string filePath;
-            string fileName;
             DataSet dataSet;
 
             if (XmlDatas != null) UnloadXml();
@@ -63,13 +62,12 @@ namespace AddressFind
                 if (!Directory.Exists(XmlPath)) return;
 
                 /* ---------- Ready To Read The Specified XML File ---------- */
-                foreach (var item in XmlFiles)
+                foreach (var fileName in XmlFiles)
                 {
-                    fileName = item;
                     // Files are looked up by a backslash-joined path, and each table is stored
                     // under its file name without extension, which is the key AddressToArrival
                     // expects.
-                    filePath = XmlPath.TrimEnd(new char[] { '\\' }) + '\\' + fileName;
+                    filePath = XmlPath.TrimEnd('\\') + '\\' + fileName;
 
                     if (!File.Exists(filePath))
                     {
