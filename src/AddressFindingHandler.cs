@@ -148,12 +148,12 @@ namespace AddressFind
 
             // Whitespace is removed so that spacing in the input does not stop substring matches
             // against the table names.
-            string _temp_ = "";
-            foreach (Char t1 in Address)
+            string compactAddress = "";
+            foreach (Char ch in Address)
             {
-                if (!Char.IsWhiteSpace(t1)) _temp_ = _temp_ + t1;
+                if (!Char.IsWhiteSpace(ch)) compactAddress = compactAddress + ch;
             }
-            Address = _temp_;
+            Address = compactAddress;
 
             foreach (DataRow dr in Table_vPostalSpecialRoads.Rows)
             {
