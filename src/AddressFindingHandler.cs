@@ -184,19 +184,19 @@ namespace AddressFind
                         Boolean IsOdd = dr2["IsOdd"].ToString() == "True";
                         Boolean IsEven = dr2["IsEven"].ToString() == "True";
                         String insertDoorNo = "";
-                        String TEST_SiteNo = dr2["SiteNo"].ToString();
-                        String TEST_Site = dr2["Site"].ToString();
-                        String TEST_Code = "號";
+                        String RowSiteNo = dr2["SiteNo"].ToString();
+                        String RowSite = dr2["Site"].ToString();
+                        String StopMark = "號";
 
                         // When the address has a lane, the number is read up to "巷" instead of
                         // "號", so the lane number is the one compared with the range. For example,
                         // "中山路5巷3號" yields 5, not 3.
-                        if (Address.Contains("巷")) TEST_Code = "巷";
+                        if (Address.Contains("巷")) StopMark = "巷";
 
                         //取出門牌號碼
                         for (Int32 d = Address.IndexOf(Road) + Road.Length; d < Address.Length; d++)
                         {
-                            if (Address[d].ToString() != TEST_Code)
+                            if (Address[d].ToString() != StopMark)
                             {
                                 insertDoorNo = insertDoorNo + Address[d];
                             }
@@ -224,8 +224,8 @@ namespace AddressFind
                                     if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                                     {
                                         ArrayList retArr = new ArrayList();
-                                        retArr.Add(TEST_SiteNo);
-                                        retArr.Add(TEST_Site);
+                                        retArr.Add(RowSiteNo);
+                                        retArr.Add(RowSite);
                                         return retArr;
                                     }
                                 }
@@ -240,8 +240,8 @@ namespace AddressFind
                                     if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                                     {
                                         ArrayList retArr = new ArrayList();
-                                        retArr.Add(TEST_SiteNo);
-                                        retArr.Add(TEST_Site);
+                                        retArr.Add(RowSiteNo);
+                                        retArr.Add(RowSite);
                                         return retArr;
                                     }
                                 }
@@ -252,8 +252,8 @@ namespace AddressFind
                             if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                             {
                                 ArrayList retArr = new ArrayList();
-                                retArr.Add(TEST_SiteNo);
-                                retArr.Add(TEST_Site);
+                                retArr.Add(RowSiteNo);
+                                retArr.Add(RowSite);
 
                                 return retArr;
                             }
@@ -341,15 +341,15 @@ namespace AddressFind
                             Boolean IsOdd = dr2["IsOdd"].ToString() == "True";
                             Boolean IsEven = dr2["IsEven"].ToString() == "True";
                             String insertDoorNo = "";
-                            String TEST_SiteNo = dr2["SiteNo"].ToString();
-                            String TEST_Site = dr2["Site"].ToString();
-                            String TEST_Code = "號";
+                            String RowSiteNo = dr2["SiteNo"].ToString();
+                            String RowSite = dr2["Site"].ToString();
+                            String StopMark = "號";
 
-                            if (Address.Contains("巷")) TEST_Code = "巷";
+                            if (Address.Contains("巷")) StopMark = "巷";
 
                             for (Int32 d = Address.IndexOf(Road) + Road.Length; d < Address.Length; d++)
                             {
-                                if (Address[d].ToString() != TEST_Code)
+                                if (Address[d].ToString() != StopMark)
                                 {
                                     insertDoorNo = insertDoorNo + Address[d];
                                 }
@@ -371,8 +371,8 @@ namespace AddressFind
                                         if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                                         {
                                             ArrayList retArr = new ArrayList();
-                                            retArr.Add(TEST_SiteNo);
-                                            retArr.Add(TEST_Site);
+                                            retArr.Add(RowSiteNo);
+                                            retArr.Add(RowSite);
                                             return retArr;
                                         }
                                     }
@@ -387,8 +387,8 @@ namespace AddressFind
                                         if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                                         {
                                             ArrayList retArr = new ArrayList();
-                                            retArr.Add(TEST_SiteNo);
-                                            retArr.Add(TEST_Site);
+                                            retArr.Add(RowSiteNo);
+                                            retArr.Add(RowSite);
                                             return retArr;
                                         }
                                     }
@@ -399,8 +399,8 @@ namespace AddressFind
                                 if (doorNumber >= BegDoorNo && doorNumber <= EndDoorNo)
                                 {
                                     ArrayList retArr = new ArrayList();
-                                    retArr.Add(TEST_SiteNo);
-                                    retArr.Add(TEST_Site);
+                                    retArr.Add(RowSiteNo);
+                                    retArr.Add(RowSite);
 
                                     return retArr;
                                 }
